@@ -31,7 +31,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
         public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
         {

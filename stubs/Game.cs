@@ -74,12 +74,12 @@ public class Inventory
     public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
     /// <summary>Whether the room in partial stacks of the same item and the free slots holds the amount.</summary>
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    public bool CanAddItem(ItemDrop.ItemData item, int stack)
     {
         int max = item.m_shared.m_maxStackSize;
         int room = (m_width * m_height - m_inventory.Count) * max;
         foreach (var it in m_inventory) { if (it != item && Same(it, item)) { room += max - it.m_stack; } }
-        return room >= (stack < 0 ? item.m_stack : stack);
+        return room >= stack;
     }
 
     /// <summary>Tops up stacks of the same item, puts the rest in the first free slot and leaves in the source what did not fit.</summary>
@@ -190,7 +190,7 @@ public class Vagon : Component
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 }
 
 public class Player : Component

@@ -14,7 +14,7 @@ namespace UnityEngine
         LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public struct Vector3
     {
