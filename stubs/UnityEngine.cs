@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None, Escape, Return, Space, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        None, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt
     }
 
