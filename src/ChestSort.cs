@@ -347,6 +347,8 @@ namespace NewtSortingChests
                     busy.Remove(ci);
                 }
                 if (!b.Inv.CanAddItem(it, it.m_stack)) { continue; }
+                // A push, on this chain or earlier in the pass, may already have taken it home.
+                if (!a.Inv.ContainsItem(it)) { return true; }
                 int qty = it.m_stack;
                 try { b.Inv.MoveItemToThis(a.Inv, it); } catch (Exception) { }
                 // A move counts if the item left the source or its stack shrank, as in a partial

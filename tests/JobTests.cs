@@ -60,6 +60,12 @@ namespace NewtSortingChests.Tests
             Assert.Equal("Wood:50 Wood:15", w.Chests[1].GetComponent<ZNetView>().GetZDO().m_items);
             Assert.Contains("layout: one chest per category", log);
             Assert.Contains("organised 3 chest(s)", log);
+
+            // A stack that a push has already taken home is not moved a second time.
+            Play("item FineWood Material 50\nchest piece_chest_wood -3 0 3 180 1x1 1 Public - Wood:25\n" +
+                "chest piece_chest_wood -1 0 3 180 1x1 1 Public -\nchest piece_chest_wood 1 0 3 180 2x1 1 Public - Wood:42 FineWood:50\n" +
+                "chest piece_chest_wood 3 0 3 180 2x2 1 Public - FineWood:9 Wood:37\npress F10", out w);
+            Assert.Equal(new[] { "FineWood:50", "FineWood:9", "Wood:50 Wood:4", "Wood:50" }, Contents(w));
         }
 
         [Fact]

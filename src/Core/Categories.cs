@@ -121,7 +121,7 @@ namespace NewtSortingChests.Core
                 case 3: case 14: case 20: case 22: return Category.Weapons; // one-handed, two-handed, atgeir, two-handed left
                 case 4: return Category.Bows;
                 case 5: return Category.Shields;
-                case 6: case 7: case 11: case 17: return Category.Armor; // helm, chest, legs, shoulder
+                case 6: case 7: case 11: case 12: case 17: return Category.Armor; // helm, chest, legs, hands, shoulder
                 case 9: case 23: return Category.Ammunition; // ammo, ammo non-equipable
                 case 13: return Category.Trophies;
                 case 15: return Category.Torch;
