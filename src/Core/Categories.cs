@@ -14,8 +14,7 @@ namespace NewtSortingChests.Core
         // The game's ItemType enum, by value.
         public const int None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3;
         /// <summary>
-        /// Fallback switches on these raw numbers, so they must stay equal to the game's ItemType
-        /// values.
+        /// Fallback switches on these, so they must stay equal to the game's ItemType values.
         /// </summary>
         public const int Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9;
         public const int Customization = 10, Legs = 11, Hands = 12, Trophy = 13;
@@ -116,24 +115,24 @@ namespace NewtSortingChests.Core
         {
             switch (itemType)
             {
-                // The numbers are the ItemType constants above. Any type not listed, including
+                // The cases are the ItemType constants above. Any type not listed, including
                 // None and Material, ends as Materials.
-                case 3: case 14: case 20: case 22: return Category.Weapons; // one-handed, two-handed, atgeir, two-handed left
-                case 4: return Category.Bows;
-                case 5: return Category.Shields;
-                case 6: case 7: case 11: case 12: case 17: return Category.Armor; // helm, chest, legs, hands, shoulder
-                case 9: case 23: return Category.Ammunition; // ammo, ammo non-equipable
-                case 13: return Category.Trophies;
-                case 15: return Category.Torch;
-                case 18: return Category.Utility;
-                case 19: return Category.Tools;
-                case 21: return Category.FoodRaw; // fish
-                case 24: return Category.Trinkets; // trinkets not caught by the prefab table
+                case OneHandedWeapon: case TwoHandedWeapon: case Attach_Atgeir: case TwoHandedWeaponLeft: return Category.Weapons;
+                case Bow: return Category.Bows;
+                case Shield: return Category.Shields;
+                case Helmet: case Chest: case Legs: case Hands: case Shoulder: return Category.Armor;
+                case Ammo: case AmmoNonEquipable: return Category.Ammunition;
+                case Trophy: return Category.Trophies;
+                case Torch: return Category.Torch;
+                case Utility: return Category.Utility;
+                case Tool: return Category.Tools;
+                case Fish: return Category.FoodRaw;
+                case Trinket: return Category.Trinkets; // trinkets not caught by the prefab table
                 // Consumables that passed every name rule, such as unlisted dishes, count as
                 // cooked food.
-                case 2: return Category.FoodCooked; // other consumables
-                case 10: return Category.Armor;     // customization (capes)
-                case 16: return Category.MiscKeys;  // misc
+                case Consumable: return Category.FoodCooked; // other consumables
+                case Customization: return Category.Armor;   // capes
+                case Misc: return Category.MiscKeys;
                 case None:
                 default: return Category.Materials;
             }
