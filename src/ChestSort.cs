@@ -318,20 +318,20 @@ namespace NewtSortingChests
         private static bool TryHome(List<Chest> chests, SortPlan.Packing plan, int si, ItemDrop.ItemData it,
             int depth, HashSet<int> busy, ref int moved)
         {
-            Chest a = chests[si];
+            Chest src = chests[si];
             string type = TypeKey(it);
             foreach (int ci in plan.Chests[type])
             {
-                Chest b = chests[ci];
+                Chest dest = chests[ci];
                 // busy holds the chests on the current push chain, so a push never leads back into
                 // a chest that is already being emptied.
-                if (ci == si || !b.Ok || busy.Contains(ci)) { continue; }
-                if (!HasQuotaRoom(b.Inv, type, plan.Quota(type, ci), it)) { continue; }
+                if (ci == si || !dest.Ok || busy.Contains(ci)) { continue; }
+                if (!HasQuotaRoom(dest.Inv, type, plan.Quota(type, ci), it)) { continue; }
                 // Pushing only starts when the item does not fit, depth remains, and the
                 // stopwatch, restarted at every yield, shows under ChainBudgetMs. ChainBudgetMs is
                 // above BudgetMs, so a chain may run past the per-step budget but starts no new
                 // push once it passes 4 ms.
-                if (!b.Inv.CanAddItem(it, it.m_stack) && depth > 0 && s_frame.Elapsed.TotalMilliseconds < ChainBudgetMs)
+                if (!dest.Inv.CanAddItem(it, it.m_stack) && depth > 0 && s_frame.Elapsed.TotalMilliseconds < ChainBudgetMs)
                 {
                     busy.Add(ci);
                     int unpacked = 0;
@@ -342,18 +342,18 @@ namespace NewtSortingChests
                         // attempts.
                         if (unpacked++ >= 6) { break; }
                         TryHome(chests, plan, ci, other, depth - 1, busy, ref moved);
-                        if (b.Inv.CanAddItem(it, it.m_stack)) { break; }
+                        if (dest.Inv.CanAddItem(it, it.m_stack)) { break; }
                     }
                     busy.Remove(ci);
                 }
-                if (!b.Inv.CanAddItem(it, it.m_stack)) { continue; }
+                if (!dest.Inv.CanAddItem(it, it.m_stack)) { continue; }
                 // A push, on this chain or earlier in the pass, may already have taken it home.
-                if (!a.Inv.ContainsItem(it)) { return true; }
+                if (!src.Inv.ContainsItem(it)) { return true; }
                 int qty = it.m_stack;
-                try { b.Inv.MoveItemToThis(a.Inv, it); } catch (Exception) { }
+                try { dest.Inv.MoveItemToThis(src.Inv, it); } catch (Exception) { }
                 // A move counts if the item left the source or its stack shrank, as in a partial
                 // top-up of an existing stack. A thrown exception is judged the same way.
-                if (a.Inv.ContainsItem(it) && it.m_stack == qty) { continue; }
+                if (src.Inv.ContainsItem(it) && it.m_stack == qty) { continue; }
                 moved++;
                 return true;
             }
@@ -413,8 +413,7 @@ namespace NewtSortingChests
             for (int i = chests.Count - 1; i >= 0; i--)
             {
                 if (i == not || !chests[i].Ok || chests[i].Protected) { continue; }
-                var room = chests[i].Inv;
-                if (room.CanAddItem(it, it.m_stack)) { return i; }
+                if (chests[i].Inv.CanAddItem(it, it.m_stack)) { return i; }
             }
             return -1;
         }
@@ -469,28 +468,28 @@ namespace NewtSortingChests
             var chests = new List<Chest>();
             // Squared distances are compared, so no square root is taken until a chest is kept.
             float maxDist = range * range;
-            UnityEngine.Vector3 c = player.transform.position;
+            UnityEngine.Vector3 center = player.transform.position;
 
-            foreach (var c0 in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
+            foreach (var container in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
             {
-                if (c0 == null) { continue; }
-                if (!Usable(c0)) { continue; }
-                UnityEngine.Vector3 pos = c0.transform.position;
-                float dist = (pos - c).sqrMagnitude;
+                if (container == null) { continue; }
+                if (!Usable(container)) { continue; }
+                UnityEngine.Vector3 pos = container.transform.position;
+                float dist = (pos - center).sqrMagnitude;
                 if (dist > maxDist) { continue; }
                 if (!PrivateArea.CheckAccess(pos, 0f, false, false)) { continue; }
-                ZNetView view = c0.GetComponent<ZNetView>();
+                ZNetView view = container.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid()) { continue; }
-                Inventory inv = c0.GetInventory();
+                Inventory inv = container.GetInventory();
                 if (inv == null) { continue; }
                 chests.Add(new Chest
                 {
-                    Container = c0,
+                    Container = container,
                     Inv = inv,
                     View = view,
                     Dist = Mathf.Sqrt(dist),
                     Pos = pos,
-                    Yaw = c0.transform.eulerAngles.y,
+                    Yaw = container.transform.eulerAngles.y,
                     Slots = inv.GetWidth() * inv.GetHeight()
                 });
             }
@@ -500,7 +499,7 @@ namespace NewtSortingChests
             chests.Sort((a, b) => string.CompareOrdinal(Id(a), Id(b)));
             var spots = new List<RowLayout.Spot>(chests.Count);
             for (int i = 0; i < chests.Count; i++) { spots.Add(new RowLayout.Spot(i, chests[i].Pos.x, chests[i].Pos.y, chests[i].Pos.z, chests[i].Yaw, chests[i].Dist)); }
-            s_rows = RowLayout.Rows(spots, c.x, c.z, Plugin.RowDir, Plugin.RowOrd);
+            s_rows = RowLayout.Rows(spots, center.x, center.z, Plugin.RowDir, Plugin.RowOrd);
 
             var ordered = new List<Chest>(chests.Count);
             foreach (var row in s_rows) { foreach (int i in row.Ids) { ordered.Add(chests[i]); } }

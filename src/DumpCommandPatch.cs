@@ -35,7 +35,7 @@ namespace NewtSortingChests
                 new Terminal.ConsoleCommand(
                     "nscdump",
                     "write every game item + its ItemType + the category NewtSortingChests assigns, to BepInEx/NewtSortingChests-items.txt",
-                    _ => _.Context?.AddString(DumpToFile()),
+                    args => args.Context?.AddString(DumpToFile()),
                     isCheat: false);
             }
             catch (Exception e) { Log.Warn("nscdump register: " + e.Message); }

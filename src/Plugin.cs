@@ -117,10 +117,10 @@ namespace NewtSortingChests
             // One-shot item dump when DebugDumps is on.
             if (DebugDumps && !s_dumped)
             {
-                var odx = ObjectDB.instance;
+                var od = ObjectDB.instance;
                 // An empty item list means the world's items are not loaded yet, so the check
                 // repeats every frame until they are.
-                if (odx != null && odx.m_items != null && odx.m_items.Count > 0)
+                if (od != null && od.m_items != null && od.m_items.Count > 0)
                 {
                     s_dumped = true;   // only once ItemDrops are loaded, not at main-menu time
                     // s_dumped is set before the call, so a failing dump is not retried every
