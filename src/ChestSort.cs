@@ -365,11 +365,11 @@ namespace NewtSortingChests
         {
             var result = new List<ItemDrop.ItemData>();
             var given = new Dictionary<string, int>(StringComparer.Ordinal);
-            var chest = new List<ItemDrop.ItemData>(chests[ci].Inv.GetAllItems());
+            var items = new List<ItemDrop.ItemData>(chests[ci].Inv.GetAllItems());
             // Row-major order built as y * 64 + x. It matches the grid only while a chest is
             // narrower than 64 columns.
-            chest.Sort((a, b) => (a.m_gridPos.y * 64 + a.m_gridPos.x).CompareTo(b.m_gridPos.y * 64 + b.m_gridPos.x));
-            foreach (var it in chest)
+            items.Sort((a, b) => (a.m_gridPos.y * 64 + a.m_gridPos.x).CompareTo(b.m_gridPos.y * 64 + b.m_gridPos.x));
+            foreach (var it in items)
             {
                 Info i = InfoOf(it);
                 if (i.Excluded || !plan.Chests.ContainsKey(i.Type)) { continue; }
